@@ -28,9 +28,10 @@ namespace Ixtelin.BigData
 
         /// <summary>
         /// Production and staging URLs are chosen per call from UseStagingServer, so changing the
-        /// property affects the next password or upload-URL request.
+        /// property affects the next password or upload-URL request. The server part comes from
+        /// BIGDATA_SERVER_URL (production) or BIGDATA_STAGING_SERVER_URL (staging) when set.
         /// </summary>
-        private static readonly string DataPipelineUrl = "https://telemetry.example/datapipeline";
+        private static readonly string DataPipelineUrl = (Environment.GetEnvironmentVariable("BIGDATA_SERVER_URL") ?? "https://telemetry.example") + "/datapipeline";
 
         /// <summary>
         /// Shared by all instances and set once by the static constructor. It stays null when the
@@ -39,11 +40,11 @@ namespace Ixtelin.BigData
         /// </summary>
         private static ILog logger;
 
-        private static readonly string PasswordUrl = "https://telemetry.example/password";
+        private static readonly string PasswordUrl = (Environment.GetEnvironmentVariable("BIGDATA_SERVER_URL") ?? "https://telemetry.example") + "/password";
 
-        private static readonly string StagingDataPipelineUrl = "https://telemetry-staging.example/datapipeline";
+        private static readonly string StagingDataPipelineUrl = (Environment.GetEnvironmentVariable("BIGDATA_STAGING_SERVER_URL") ?? "https://telemetry-staging.example") + "/datapipeline";
 
-        private static readonly string StagingPasswordUrl = "https://telemetry-staging.example/password";
+        private static readonly string StagingPasswordUrl = (Environment.GetEnvironmentVariable("BIGDATA_STAGING_SERVER_URL") ?? "https://telemetry-staging.example") + "/password";
 
         #endregion
 

@@ -215,7 +215,7 @@ namespace Ixtelin.BigData
             // The new limit applies to the next combine and past-due check. Files already combined
             // are not split.
             this.maxPackageSizeBytes = newMaxPackageSize;
-            if (canSendNow && !this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
+            if (canSendNow && this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
             {
                 await this.PushDataAsync();
             }
@@ -406,7 +406,7 @@ namespace Ixtelin.BigData
                 successful = false;
             }
 
-            if (canSendNow && !this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
+            if (canSendNow && this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
             {
                 await this.PushDataAsync();
             }
@@ -477,7 +477,7 @@ namespace Ixtelin.BigData
                 successful = false;
             }
 
-            if (canSendNow && !this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
+            if (canSendNow && this.CheckIfRunning() && this.CheckDataPastDue(this.timeInterval, this.maxPackageSizeBytes))
             {
                 await this.PushDataAsync();
             }
