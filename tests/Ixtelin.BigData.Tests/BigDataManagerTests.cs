@@ -141,25 +141,29 @@ namespace Ixtelin.BigData.Tests
         }
 
         [Fact]
-        public async Task TimerPushesTheQueueUntilStopped()
+        public async Task OldFilesArePastDueAndTheTimerPushesUntilStopped()
         {
             await this.manager.StartAsync();
+            await this.manager.QueueSerializableDataAsync("old");
+            await Task.Delay(TimeSpan.FromSeconds(2));
+            await this.manager.ChangeTimeIntervalAsync(TimeSpan.FromSeconds(1), true);
+            Assert.Empty(this.QueuedFiles());
+
             await this.manager.QueueSerializableDataAsync("tick");
-            await this.manager.ChangeTimeIntervalAsync(TimeSpan.FromSeconds(1));
 
             var watch = Stopwatch.StartNew();
-            while ((this.QueuedFiles().Length > 0 || this.statuses.IsEmpty) && watch.Elapsed < TimeSpan.FromSeconds(60))
+            while ((this.QueuedFiles().Length > 0 || this.statuses.Count < 2) && watch.Elapsed < TimeSpan.FromSeconds(60))
             {
                 await Task.Delay(200);
             }
 
-            Assert.Equal(new[] { BigDataPushStatus.Successful }, this.statuses);
+            Assert.Equal(new[] { BigDataPushStatus.Successful, BigDataPushStatus.Successful }, this.statuses);
 
             this.manager.Stop();
             await this.manager.QueueSerializableDataAsync("after stop");
             await Task.Delay(TimeSpan.FromSeconds(5));
             Assert.Single(this.QueuedFiles());
-            Assert.Single(StubServer.Production.Uploads(this.appId));
+            Assert.Equal(2, StubServer.Production.Uploads(this.appId).Length);
         }
 
         [Fact]
