@@ -14,7 +14,6 @@ namespace Ixtelin.BigData.Tests
         public BigDataClientTests()
         {
             StubServer.Production.Start();
-            StubServer.Staging.Start();
         }
 
         [Fact]
@@ -73,6 +72,7 @@ namespace Ixtelin.BigData.Tests
         [Fact]
         public async Task UseStagingServerSendsToTheStagingServer()
         {
+            StubServer.Staging.Start();
             var client = new BigDataClient { UseStagingServer = true };
 
             await client.PostSerializableDataAsync("staged", this.appId);
