@@ -12,7 +12,6 @@ namespace Ixtelin.BigData
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
-    using System.Net;
     using System.Net.Http;
     using System.Net.Http.Headers;
     using System.Security.Cryptography;
@@ -438,7 +437,7 @@ namespace Ixtelin.BigData
                     logger?.Debug($"Upload MessagePack file HttpResponseMessage status code: {response.StatusCode}");
 
                     response.EnsureSuccessStatusCode();
-                    if (response.StatusCode != HttpStatusCode.OK)
+                    if (!response.IsSuccessStatusCode)
                     {
                         // this is expected to not be reached because calling response.EnsureSuccessStatusCode() above will cause an exception for unsuccessful status codes
                         var contentStr = await response.Content.ReadAsStringAsync();

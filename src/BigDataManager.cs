@@ -263,6 +263,7 @@ namespace Ixtelin.BigData
         /// <returns>The <see cref="Task"/>.</returns>
         public async Task PushDataAsync()
         {
+            bool doNotPush = true;
             try
             {
                 logger?.Debug("Getting files to push");
@@ -274,7 +275,6 @@ namespace Ixtelin.BigData
                     return;
                 }
 
-                bool doNotPush;
                 // Only one push runs at a time. A concurrent call returns at once instead of
                 // waiting.
                 lock (this.myLock)
@@ -372,11 +372,15 @@ namespace Ixtelin.BigData
             }
             finally
             {
-                // Always cleared, even on exception; otherwise every later push would be skipped.
-                lock (this.myLock)
+                // Cleared by the call that set it, even on exception; otherwise every later push
+                // would be skipped.
+                if (!doNotPush)
                 {
-                    this.isPushing = false;
-                    logger?.Debug("Setting isPushing flag to false");
+                    lock (this.myLock)
+                    {
+                        this.isPushing = false;
+                        logger?.Debug("Setting isPushing flag to false");
+                    }
                 }
             }
         }

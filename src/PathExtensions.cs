@@ -38,8 +38,14 @@ namespace Ixtelin.BigData
 
             try
             {
-                // Each Replace makes one pass over the string.
-                return path.Replace("../", string.Empty).Replace("..\\", string.Empty);
+                // Repeated until none is left, since one removal can join a new sequence, as "....//"
+                // becomes "../".
+                while (path.Contains("../") || path.Contains("..\\"))
+                {
+                    path = path.Replace("../", string.Empty).Replace("..\\", string.Empty);
+                }
+
+                return path;
             }
             catch (Exception)
             {

@@ -1,7 +1,7 @@
 // Stand-in for the BigData REST server, which can't be reached here; it is not the real server.
 // It serves what BigDataClient uses: POST /password issues a password for an app, POST
 // /datapipeline opens an upload address for a password, and PUT /upload/<id> stores the body as
-// FOLDER/<appId>/<id>.mp. Usage: BigDataServer PORT FOLDER (listens on http://127.0.0.1:PORT/).
+// FOLDER/<appId>/<id>.mp, answering 201 Created. Usage: BigDataServer PORT FOLDER (listens on http://127.0.0.1:PORT/).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -74,6 +74,7 @@ while (true)
             await request.InputStream.CopyToAsync(output);
         }
 
+        response.StatusCode = 201;
         Console.WriteLine($"Stored upload: app {appId}, {new FileInfo(file).Length} bytes, {file}");
     }
     else

@@ -41,6 +41,7 @@ namespace Ixtelin.BigData.Tests
             Assert.Throws<ArgumentNullException>(() => new BigDataManager(null, this.appId));
             Assert.Throws<ArgumentNullException>(() => new BigDataManager(string.Empty, this.appId));
             Assert.Throws<ArgumentNullException>(() => new BigDataManager("../..\\../", this.appId));
+            Assert.Throws<ArgumentNullException>(() => new BigDataManager("....//..\\../", this.appId));
             Assert.Throws<ArgumentNullException>(() => new BigDataManager(this.appName, null));
             Assert.Throws<ArgumentNullException>(() => new BigDataManager(this.appName, string.Empty));
 
@@ -64,12 +65,25 @@ namespace Ixtelin.BigData.Tests
             File.WriteAllBytes(filePath, Enumerable.Repeat((byte)0xc0, 60).ToArray());
             await this.manager.ChangeMaxPackageSizeBytesAsync(100);
             await this.manager.StartAsync();
+            var pushedAgain = false;
+            var thirdPush = Task.CompletedTask;
+            this.manager.BigDataPushStatusEvent += (sender, args) =>
+            {
+                if (!pushedAgain)
+                {
+                    // Both pushes asked for while one runs are turned away: neither uploads a file twice.
+                    pushedAgain = true;
+                    this.manager.PushDataAsync();
+                    thirdPush = this.manager.PushDataAsync();
+                }
+            };
 
             Assert.True(await this.manager.QueueMessagePackFileAsync(filePath));
             Assert.True(await this.manager.QueueMessagePackFileAsync(filePath));
             Assert.True(await this.manager.QueueSerializableDataCollectionAsync(new[] { "first", "second" }));
             Assert.Equal(3, this.QueuedFiles().Length);
             await this.manager.PushDataAsync();
+            await thirdPush;
 
             // 60 + 60 bytes don't fit in 100, so the 13 bytes of strings join one of the files.
             Assert.Equal(new[] { 60, 73 }, StubServer.Production.Uploads(this.appId).Select(upload => upload.Length).OrderBy(length => length));
